@@ -58,8 +58,8 @@ public partial class MainWindow : Window
             foreach (InstalledAppItem webApp in _allInstalledApps.Where(a => a.IsWebApp).Take(10))
             {
                 // Take(10) caps the log at ten web apps; the safety validation is called only to
-                // log its IsSafeBrowserWebAppCommand flag.
-                AppLogger.LogInfo($"SELFTEST INFO:   WebApp '{webApp.DisplayName}' host={webApp.HostBrowserName} id={webApp.WebAppId} safeCmd={AppUninstallerService.ValidateUninstallCommandSafety(webApp, webApp.UninstallString).IsSafeBrowserWebAppCommand}");
+                // log its allowed flag.
+                AppLogger.LogInfo($"SELFTEST INFO:   WebApp '{webApp.DisplayName}' host={webApp.HostBrowserName} id={webApp.WebAppId} safeCmd={AppUninstallerService.ValidateUninstallCommandSafety(webApp, webApp.UninstallString).allowed}");
             }
             foreach (InstalledAppItem browserCore in _allInstalledApps.Where(a => a.IsBrowserCore))
             {

@@ -374,7 +374,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var (success, _, message) = await _uninstallerService.RunStandardUninstallerAsync(app, silentMode: false);
+            var (success, _, message) = await _uninstallerService.RunStandardUninstallerAsync(app, preferQuiet: false);
 
             // A failed uninstaller does not stop the flow. The notice is shown and the leftover
             // scan still runs.
@@ -434,7 +434,7 @@ public partial class MainWindow : Window
         {
             // Here the flag means the browser accepted the removal request, not that the web app
             // is already gone.
-            var (accepted, _, message) = await _uninstallerService.RunStandardUninstallerAsync(app, silentMode: false);
+            var (accepted, _, message) = await _uninstallerService.RunStandardUninstallerAsync(app, preferQuiet: false);
 
             if (!accepted)
             {

@@ -460,7 +460,7 @@ public class AppUninstallerService
     /// <summary>
     /// Professional scanning of leftover directories and registry keys specific to the selected application.
     /// </summary>
-    public async Task<List<LeftoverItem>> ScanLeftoversAsync(InstalledAppItem app, CancellationToken ct)
+    public async Task<List<LeftoverItem>> ScanLeftoversAsync(InstalledAppItem app, CancellationToken ct = default)
     {
         // Runs on the thread pool with the token also given to Task.Run. A cancellation mid-scan
         // throws OperationCanceledException from the returned task instead of returning partial
@@ -770,7 +770,7 @@ public class AppUninstallerService
     /// <summary>
     /// Executes deletion of selected leftovers (Folders, Files, Registry Keys).
     /// </summary>
-    public async Task<(int cleaned, int failed, long totalBytes)> CleanLeftoversAsync(List<LeftoverItem> leftovers, bool sendFilesToRecycleBin, CancellationToken ct)
+    public async Task<(int cleaned, int failed, long totalBytes)> CleanLeftoversAsync(List<LeftoverItem> leftovers, bool sendFilesToRecycleBin, CancellationToken ct = default)
     {
         // Only items with IsSelected set are processed, in list order, and each item's Status is
         // written in place for the caller's list. A cancellation between items throws from the

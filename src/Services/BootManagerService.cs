@@ -13,9 +13,9 @@ namespace WinFixCleanPortable.Services
     public sealed class BcdSection
     {
         public string Title { get; set; } = string.Empty;
-        public List<(string Key, List<string> Values)> Items { get; } = new();
+        public List<(string Key, List<string> Value)> Items { get; } = new();
         public string Identifier
-            => Items.Count > 0 && Items[0].Values.Count > 0 ? Items[0].Values[0] : string.Empty;
+            => Items.Count > 0 && Items[0].Value.Count > 0 ? Items[0].Value[0] : string.Empty;
 
         /// <summary>
         /// Matching items with no values are skipped, so a later alias can still answer; with no

@@ -511,10 +511,10 @@ $p = Get-Partition -DiskNumber {{r.DiskNumber}} -PartitionNumber {{r.PartitionNu
     /// /f fixes errors and /x dismounts the volume first. Cancellation is passed through to the
     /// chkdsk process.
     /// </summary>
-    public Task<ProcessResult> RepairAsync(DriveRow r, Action<string> log, CancellationToken ct)
+    public Task<ProcessResult> RepairAsync(DriveRow r, Action<string> log, CancellationToken ct = default)
         => ProcessRunner.RunAsync("chkdsk.exe", $"{r.DriveLetter}: /f /x", log, ct);
 
-    public Task<ProcessResult> FormatPartitionAsync(DriveRow r, string fs, string label, bool quick, Action<string> log, CancellationToken ct)
+    public Task<ProcessResult> FormatPartitionAsync(DriveRow r, string fs, string label, bool quick, Action<string> log, CancellationToken ct = default)
     {
         var lbl = SanitizeLabel(label, fs);
         // Quick mode leaves out -Full; otherwise a full format is requested.
@@ -533,7 +533,7 @@ if (-not $p.DriveLetter -or [int][char]$p.DriveLetter -eq 0) { $p | Add-Partitio
     /// <summary>
     /// Wipes the whole disk and creates one partition that uses all of its space.
     /// </summary>
-    public Task<ProcessResult> ResetAndFormatDiskAsync(DriveRow r, string fs, string label, string partitionStyle, Action<string> log, CancellationToken ct)
+    public Task<ProcessResult> ResetAndFormatDiskAsync(DriveRow r, string fs, string label, string partitionStyle, Action<string> log, CancellationToken ct = default)
     {
         var lbl = SanitizeLabel(label, fs);
         // Any value other than "GPT", compared case-insensitively, becomes MBR.

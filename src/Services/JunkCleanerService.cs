@@ -74,7 +74,7 @@ public class JunkCleanerService
     /// Analyzes every category regardless of IsSelected. It writes results straight into the given
     /// items from a thread-pool thread.
     /// </summary>
-    public async Task AnalyzeAsync(List<JunkCategoryItem> categories, System.IProgress<string>? progress, System.Threading.CancellationToken ct)
+    public async Task AnalyzeAsync(List<JunkCategoryItem> categories, System.IProgress<string>? progress, System.Threading.CancellationToken ct = default)
     {
         await Task.Run(() =>
         {
@@ -184,7 +184,7 @@ public class JunkCleanerService
     /// Cancellation throws out of the loop, so partial totals are not returned, though files
     /// already deleted stay deleted.
     /// </summary>
-    public async Task<(int deleted, int failed, long bytes)> CleanSelectedAsync(List<JunkCategoryItem> categories, System.IProgress<string>? progress, System.Threading.CancellationToken ct)
+    public async Task<(int deleted, int failed, long bytes)> CleanSelectedAsync(List<JunkCategoryItem> categories, System.IProgress<string>? progress, System.Threading.CancellationToken ct = default)
     {
         return await Task.Run(() =>
         {
