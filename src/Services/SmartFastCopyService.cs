@@ -439,6 +439,8 @@ namespace WinFixCleanPortable.Services
             var reservedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             var activeItems = plan.Where(p => p.Decision == CopyDecision.CopyNew || p.Decision == CopyDecision.UseSourceReplaceDest || p.Decision == CopyDecision.KeepBothRename).ToList();
+            // Paths the other copies will write count as taken, so a renamed copy never lands on one.
+            reservedPaths.UnionWith(activeItems.Where(p => p.Decision != CopyDecision.KeepBothRename).Select(p => p.DestinationPath));
             summary.SkippedDuplicates = plan.Count(p => p.Decision == CopyDecision.SkipIdenticalDuplicate);
             summary.SkippedKeptDestination = plan.Count(p => p.Decision == CopyDecision.KeepDestinationSkip);
 
