@@ -57,13 +57,13 @@ namespace WinFixCleanPortable
     {
         /// <summary>
         /// Deletes one large-file result, asking for confirmation only when the delete is permanent
-        /// and skipConfirm is false; a Recycle Bin move never asks. On success the item leaves the
+        /// and skipConfirm is false (its default); a Recycle Bin move never asks. On success the item leaves the
         /// master list and the view and drive figures are refreshed; on failure the item stays
         /// listed and the error text from DeleteFile is shown.
         /// </summary>
-        private async Task DeleteSingleLargeFileAsync(ScannedFileItem item, bool sendToRecycleBin, bool skipConfirm)
+        private async Task DeleteSingleLargeFileAsync(ScannedFileItem item, bool useRecycleBin, bool skipConfirm = false)
         {
-            if (!skipConfirm && !sendToRecycleBin)
+            if (!skipConfirm && !useRecycleBin)
             {
                 var confirm = MessageBox.Show(
                     $"PERMANENTLY DELETE this file?\n\n{item.FileName}\nSize: {item.SizeFormatted}\nPath: {item.DirectoryPath}\n\nThis CANNOT be undone!",
@@ -76,7 +76,7 @@ namespace WinFixCleanPortable
 
             // The delete runs off the UI thread so the window stays responsive while the shell
             // works; the tuple gives a success flag and an error message used only on failure.
-            var (success, error) = await Task.Run(() => ShellFileHelper.DeleteFile(item.FullPath, sendToRecycleBin));
+            var (success, error) = await Task.Run(() => ShellFileHelper.DeleteFile(item.FullPath, useRecycleBin));
 
             if (success)
             {
@@ -88,7 +88,7 @@ namespace WinFixCleanPortable
                 // Updates the drive figures so the freed space shows at once.
                 RefreshDrives();
 
-                string action = sendToRecycleBin ? "Moved to Recycle Bin" : "Permanently deleted";
+                string action = useRecycleBin ? "Moved to Recycle Bin" : "Permanently deleted";
                 LargeStatusText.Text = $"{action}: {item.FileName} ({item.SizeFormatted} freed).";
                 AppLogger.LogInfo($"{action} single file: {item.FullPath} ({item.SizeFormatted})");
             }

@@ -554,11 +554,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async void LeftoversCleanSafe_Click(object sender, RoutedEventArgs e)
     {
-        await CleanSelectedLeftoversAsync(recycleBinSafe: true);
+        await CleanSelectedLeftoversAsync(sendToRecycleBin: true);
     }
 
     private async void LeftoversCleanPermanent_Click(object sender, RoutedEventArgs e)
     {
-        await CleanSelectedLeftoversAsync(recycleBinSafe: false);
+        await CleanSelectedLeftoversAsync(sendToRecycleBin: false);
     }
 }
