@@ -80,8 +80,14 @@ public partial class MainWindow : Window
         // configuration untouched.
         if (go.ShowDialog() != true) return;
 
-        // Safety: back up the current config first.
-        await _bootService.BackupAsync(BootLog);
+        // Safety: back up the current config first; without that copy nothing is restored.
+        var (bOk, _, bErr) = await _bootService.BackupAsync(BootLog);
+        if (!bOk)
+        {
+            BootLog("Restore cancelled — backup of the current config failed: " + bErr);
+            MessageBox.Show(bErr, "Backup Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
 
         var result = await _bootService.RestoreAsync(ofd.FileName, BootLog);
         BootLog(result.Success ? "Restore completed." : "Restore failed: " + result.Combined.Trim());

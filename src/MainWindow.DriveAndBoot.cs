@@ -33,8 +33,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Busy mode shows an indeterminate bar and disables only the scan button; the repair and
-    /// format buttons stay enabled while an action runs.
+    /// Busy mode shows an indeterminate bar and disables the scan, repair and format buttons, so
+    /// a second disk action cannot start while one runs.
     /// </summary>
     private void SetDriveBusy(bool busy, string status)
     {
@@ -42,6 +42,7 @@ public partial class MainWindow
         DriveProgressBar.Visibility = busy ? Visibility.Visible : Visibility.Hidden;
         DriveProgressBar.IsIndeterminate = busy;
         DriveScanBtn.IsEnabled = !busy;
+        DriveActionsPanel.IsEnabled = DriveFormatPanel.IsEnabled = !busy;
     }
 
     private async Task ScanDrivesAsync()

@@ -156,6 +156,11 @@ namespace WinFixCleanPortable
                 AppendRepairLog("[CANCELLED] Network reset stopped.");
                 SetRepairBusy(false, "Cancelled.");
             }
+            catch (Exception ex)
+            {
+                AppendRepairLog("[ERROR] " + ex.Message);
+                SetRepairBusy(false, "Error: " + ex.Message);
+            }
             finally
             {
                 _repairCts?.Dispose();

@@ -120,6 +120,22 @@ public class FastCopyTests
     }
 
     [Fact]
+    public async Task Plan_Flattened_SameNameAlsoAtDestination_OnlyTheLargestSourceReplacesIt()
+    {
+        using var t = new TempDir();
+        t.File("src/x/f.txt", "aaaa");
+        t.File("src/y/f.txt", "bbbbbb");
+        t.File("dst/f.txt", "d");
+
+        var (plan, sum) = await Run(Opts(t, ConflictPolicy.KeepLargerSize, preserve: false));
+
+        Assert.Equal(CopyDecision.KeepDestinationSkip, plan.Single(p => p.SourceSize == 4).Decision);
+        Assert.Equal(CopyDecision.UseSourceReplaceDest, plan.Single(p => p.SourceSize == 6).Decision);
+        Assert.Equal(1, sum.ReplacedBetterQuality);
+        Assert.Equal("bbbbbb", Read(t, "dst/f.txt"));
+    }
+
+    [Fact]
     public async Task Run_KeepBothWithinOneRun_RenamedCopyNeverTakesTheOtherCopysPath()
     {
         using var t = new TempDir();

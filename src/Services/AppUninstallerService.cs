@@ -1037,10 +1037,11 @@ public class AppUninstallerService
     public static bool IsSafeAppDirectoryToRemove(string path)
     {
         // The path is made absolute first, so relative input is judged against the current
-        // directory. Any exception, such as an invalid path, means not safe.
+        // directory. A drive root keeps its backslash, so "C:\" is not read as the current
+        // folder on C:. Any exception, such as an invalid path, means not safe.
         try
         {
-            var fullPath = Path.GetFullPath(path).TrimEnd('\\');
+            var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             var dirInfo = new DirectoryInfo(fullPath);
 
             // Must be at least 2 levels deep under a drive root (e.g. C:\Program Files\Vendor\App, not C:\Program Files)

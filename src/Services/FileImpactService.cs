@@ -131,7 +131,7 @@ namespace WinFixCleanPortable.Services
             string userDownloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).ToUpperInvariant(), "DOWNLOADS");
             string tempDir = Path.GetTempPath().ToUpperInvariant();
 
-            bool isInWindows = !string.IsNullOrEmpty(winDir) && upperPath.StartsWith(winDir);
+            bool isInWindows = !string.IsNullOrEmpty(winDir) && upperPath.StartsWith(winDir + Path.DirectorySeparatorChar);
             bool isInProgramFiles = (!string.IsNullOrEmpty(progFiles) && upperPath.StartsWith(progFiles)) ||
                                     (!string.IsNullOrEmpty(progFilesX86) && upperPath.StartsWith(progFilesX86));
             // True for the system temp folder and for any path containing a folder named Temp or

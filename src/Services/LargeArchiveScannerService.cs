@@ -153,8 +153,8 @@ public class LargeArchiveScannerService
                         // Installers and videos use a fixed 20 MB floor independent of the
                         // options. For example, a 50 MB .mkv matches when
                         // IncludeInstallersAndMedia is on, even though it is under the 100 MB
-                        // large-file default.
-                        bool conditionalMatch = InstallerMediaExtensions.Contains(ext) && size >= 20 * 1024 * 1024;
+                        // large-file default. With that option off they count as plain large files.
+                        bool conditionalMatch = options.IncludeInstallersAndMedia && InstallerMediaExtensions.Contains(ext) && size >= 20 * 1024 * 1024;
                         bool isLarge = size >= options.MinLargeFileBytes;
 
                         // A file matches if any enabled rule holds. One item is added even when
@@ -252,7 +252,7 @@ public class LargeArchiveScannerService
     /// <summary>
     /// The order sets precedence: disk image beats archive, which beats installer or video, and
     /// anything matched only by size is a plain large file. Within the installer and video group,
-    /// only .exe, .msi and .msix are labelled Installer; the rest are labelled video.
+    /// only .exe, .msi, .msix and .msp are labelled Installer; the rest are labelled video.
     /// </summary>
     private static (string name, string color) Classify(string ext, bool isDiskImg, bool isArchive, bool isInstallerMedia)
     {
@@ -262,7 +262,8 @@ public class LargeArchiveScannerService
         {
             if (ext.Equals(".exe", StringComparison.OrdinalIgnoreCase) ||
                 ext.Equals(".msi", StringComparison.OrdinalIgnoreCase) ||
-                ext.Equals(".msix", StringComparison.OrdinalIgnoreCase)) return ("Installer", "#8B5CF6");
+                ext.Equals(".msix", StringComparison.OrdinalIgnoreCase) ||
+                ext.Equals(".msp", StringComparison.OrdinalIgnoreCase)) return ("Installer", "#8B5CF6");
             return ("Large Video", "#06B6D4");
         }
         return ("Large File", "#3B82F6");

@@ -238,7 +238,8 @@ namespace WinFixCleanPortable.Services
                     bool existsOnDiskFresh = File.Exists(destFull);
                     bool inCurrentRun = destPathDecisions.TryGetValue(destFull, out var earlierDecision);
 
-                    if (existsOnDiskFresh)
+                    // A file that an earlier source in this run already replaces is judged against that source.
+                    if (existsOnDiskFresh && !inCurrentRun)
                     {
                         var destInfo = new FileInfo(destFull);
                         var (destPixels, destQualityInfo) = InspectQuality(destFull, destInfo.Extension);
@@ -271,6 +272,8 @@ namespace WinFixCleanPortable.Services
 
                         // Smart Quality comparison against destination original
                         ApplyConflictDecision(item, options.Policy);
+                        if (item.Decision == CopyDecision.UseSourceReplaceDest)
+                            destPathDecisions[destFull] = item;
                     }
                     else if (inCurrentRun && earlierDecision != null)
                     {
@@ -486,6 +489,7 @@ namespace WinFixCleanPortable.Services
                 for (int attempt = 1; attempt <= Math.Max(1, options.MaxRetries); attempt++)
                 {
                     token.ThrowIfCancellationRequested();
+                    long attemptBytes = 0;
                     try
                     {
                         var destDir = Path.GetDirectoryName(finalDest);
@@ -498,6 +502,7 @@ namespace WinFixCleanPortable.Services
                         {
                             await CopyFileBufferedAsync(item.SourcePath, tempDest, (chunkBytes) =>
                             {
+                                attemptBytes += chunkBytes;
                                 var current = Interlocked.Add(ref bytesTransferred, chunkBytes);
                                 
                                 // Lock-free rate-limited UI throttling (throttled to once per ~125ms globally)
@@ -564,6 +569,8 @@ namespace WinFixCleanPortable.Services
                     catch (OperationCanceledException) { throw; }
                     catch (Exception ex)
                     {
+                        // Bytes of a failed attempt are not copied bytes.
+                        Interlocked.Add(ref bytesTransferred, -attemptBytes);
                         lastError = ex.Message;
                         if (attempt < options.MaxRetries)
                         {
