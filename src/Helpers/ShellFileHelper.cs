@@ -15,6 +15,7 @@ public static class ShellFileHelper
     private const ushort FOF_NOCONFIRMATION = 0x0010;
     private const ushort FOF_ALLOWUNDO = 0x0040;
     private const ushort FOF_NOERRORUI = 0x0400;
+    private const ushort FOF_WANTNUKEWARNING = 0x4000;
     private const uint SHERB_NOCONFIRMATION = 0x1, SHERB_NOPROGRESSUI = 0x2, SHERB_NOSOUND = 0x4;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -99,7 +100,9 @@ public static class ShellFileHelper
                 wFunc = FO_DELETE,
                 // The shell takes a list of paths ended by an extra NUL.
                 pFrom = Path.GetFullPath(path) + "\0\0",
-                fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI
+                // An item that cannot be recycled (a drive without a Recycle Bin, or too large) is
+                // deleted for good only after the shell's warning is answered Yes.
+                fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI | FOF_WANTNUKEWARNING
             };
             int code = SHFileOperation(ref op);
             if (code != 0) return (false, $"Shell delete failed (code 0x{code:X}).");

@@ -509,10 +509,14 @@ $p = Get-Partition -DiskNumber {{r.DiskNumber}} -PartitionNumber {{r.PartitionNu
 
     /// <summary>
     /// /f fixes errors and /x dismounts the volume first. Cancellation is passed through to the
-    /// chkdsk process.
+    /// chkdsk process. chkdsk exits 1 when it found and fixed errors and 2 after a cleanup, so both
+    /// count as a finished repair.
     /// </summary>
-    public Task<ProcessResult> RepairAsync(DriveRow r, Action<string> log, CancellationToken ct = default)
-        => ProcessRunner.RunAsync("chkdsk.exe", $"{r.DriveLetter}: /f /x", log, ct);
+    public async Task<ProcessResult> RepairAsync(DriveRow r, Action<string> log, CancellationToken ct = default)
+    {
+        var result = await ProcessRunner.RunAsync("chkdsk.exe", $"{r.DriveLetter}: /f /x", log, ct);
+        return result.ExitCode is 1 or 2 ? new ProcessResult { ExitCode = 0, StdOut = result.StdOut, StdErr = result.StdErr } : result;
+    }
 
     public Task<ProcessResult> FormatPartitionAsync(DriveRow r, string fs, string label, bool quick, Action<string> log, CancellationToken ct = default)
     {

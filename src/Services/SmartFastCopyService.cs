@@ -76,7 +76,7 @@ namespace WinFixCleanPortable.Services
                     }
                     else if (Directory.Exists(src))
                     {
-                        string rootNorm = Path.GetFullPath(src).TrimEnd(Path.DirectorySeparatorChar);
+                        string rootNorm = Path.TrimEndingDirectorySeparator(Path.GetFullPath(src));
                         var folderName = Path.GetFileName(rootNorm);
                         if (string.IsNullOrWhiteSpace(folderName))
                             folderName = rootNorm.Replace(":", "").Replace("\\", "");
@@ -552,7 +552,12 @@ namespace WinFixCleanPortable.Services
                             // Handle Move operation
                             if (options.IsMoveMode && File.Exists(finalDest))
                             {
-                                try { File.Delete(item.SourcePath); } catch { }
+                                try { File.Delete(item.SourcePath); }
+                                catch (Exception ex)
+                                {
+                                    item.Reason = "Copied, but the source could not be deleted: " + ex.Message;
+                                    errors.Add($"{item.SourcePath} -> source not deleted: {ex.Message}");
+                                }
                             }
 
                             success = true;
