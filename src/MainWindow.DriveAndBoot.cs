@@ -239,7 +239,7 @@ public partial class MainWindow
     }
 
     // ====================================================================
-    //  TOOL 2 — BOOT MENU MANAGER
+    //  BOOT MENU MANAGER
     // ====================================================================
     private void BootLog(string line)
     {

@@ -40,14 +40,13 @@ namespace WinFixCleanPortable
                 return;
             }
 
-            // Despite its name, `unselectedGroups` collects groups in which every copy is checked.
-            // Deleting all of them would leave no copy of that file, so the user must confirm it
-            // separately.
-            var unselectedGroups = _duplicateItems.GroupBy(x => x.GroupId).Where(g => g.All(item => item.IsSelected)).ToList();
-            if (unselectedGroups.Count > 0)
+            // Groups in which every copy is checked. Deleting all of them would leave no copy of
+            // that file, so the user must confirm it separately.
+            var fullySelectedGroups = _duplicateItems.GroupBy(x => x.GroupId).Where(g => g.All(item => item.IsSelected)).ToList();
+            if (fullySelectedGroups.Count > 0)
             {
                 var confirmAll = MessageBox.Show(
-                    $"SAFETY WARNING: You have selected ALL copies in {unselectedGroups.Count} duplicate group(s)!\n" +
+                    $"SAFETY WARNING: You have selected ALL copies in {fullySelectedGroups.Count} duplicate group(s)!\n" +
                     $"Deleting all copies means NO original copy will remain.\n\n" +
                     $"Click 'No' to cancel and use 'Keep Oldest' instead, or 'Yes' to continue anyway.",
                     "All Copies Selected Warning",
@@ -107,9 +106,9 @@ namespace WinFixCleanPortable
             // Drive free-space figures are refreshed because files were just removed.
             RefreshDrives();
 
-            string odMsg = $"Removed {deleted:N0} duplicate file(s) and freed {FormatHelper.FormatBytes(freed)}." + (failed > 0 ? $" ({failed} skipped)" : "");
-            DupStatusText.Text = odMsg;
-            MessageBox.Show(odMsg, "Duplicate Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            string msg = $"Removed {deleted:N0} duplicate file(s) and freed {FormatHelper.FormatBytes(freed)}." + (failed > 0 ? $" ({failed} skipped)" : "");
+            DupStatusText.Text = msg;
+            MessageBox.Show(msg, "Duplicate Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void CopyAddSourceFolder_Click(object sender, RoutedEventArgs e)

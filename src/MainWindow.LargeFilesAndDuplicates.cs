@@ -531,7 +531,6 @@ namespace WinFixCleanPortable
                 // Remove only this specific file and drop groups left with a single copy
                 var newCollection = _duplicateItems
                     .Where(x => !ReferenceEquals(x, item))
-                    .ToList()
                     .GroupBy(x => x.GroupId)
                     .Where(g => g.Count() > 1)
                     .SelectMany(g => g)

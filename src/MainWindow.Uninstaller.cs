@@ -55,13 +55,13 @@ public partial class MainWindow
             _allInstalledApps = await _uninstallerService.GetInstalledAppsAsync(showSystem);
             ApplyUninstSearchFilter();
 
-            string subMsg = $"Cleaned {cleaned} leftover item(s), freed {FormatHelper.FormatBytes(freed)}.";
+            string msg = $"Cleaned {cleaned} leftover item(s), freed {FormatHelper.FormatBytes(freed)}.";
             // Items the service could not remove are reported as a skipped count added to the
             // status message.
-            if (failed > 0) subMsg += $" ({failed} skipped — try 'Restart as Admin' for protected HKLM/Program Files items)";
+            if (failed > 0) msg += $" ({failed} skipped — try 'Restart as Admin' for protected HKLM/Program Files items)";
             
-            SetUninstBusy(false, subMsg);
-            MessageBox.Show(subMsg, "Leftover Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            SetUninstBusy(false, msg);
+            MessageBox.Show(msg, "Leftover Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {

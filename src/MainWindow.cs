@@ -39,8 +39,7 @@ public partial class MainWindow : Window
         }
         // The query is materialized once, so the grid gets a fixed snapshot instead of re-running
         // the deferred filter each time it enumerates its source.
-        var list = view.ToList();
-        CopyPlanGrid.ItemsSource = list;
+        CopyPlanGrid.ItemsSource = view.ToList();
 
         // The summary figures always come from the whole plan, not from the filtered view, so they
         // stay the same whichever chip is active.
@@ -502,13 +501,11 @@ public partial class MainWindow : Window
 
             // The scan has finished by this point, so the busy state is cleared whether or not
             // anything was found.
-            bool busy = false;
-
             string msg = leftovers.Count > 0
                 ? $"Found {leftovers.Count} trace(s) ({FormatHelper.FormatBytes(leftovers.Sum(x => x.SizeBytes))}) for '{app.DisplayName}'. Review carefully before cleaning."
                 : $"No leftover files or registry keys matched '{app.DisplayName}'.";
 
-            SetUninstBusy(busy, msg);
+            SetUninstBusy(false, msg);
         }
         catch (Exception ex)
         {

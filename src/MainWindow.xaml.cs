@@ -426,8 +426,8 @@ namespace WinFixCleanPortable
             // not break highlighting.
             var allChips = new Button[] { ChipAll, ChipIso, ChipZip, ChipLarge, ChipOver500, ChipOver1GB };
             var accentBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D4AF37"));
-            var whiteBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#09090B"));
-            var borderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1B1811"));
+            var blackBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#09090B"));
+            var subtleBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1B1811"));
             var textBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F5E6C4"));
 
             foreach (var chip in allChips)
@@ -436,8 +436,8 @@ namespace WinFixCleanPortable
                 // A chip is active when its `Tag` text equals the given tag, for example "ISO";
                 // all other chips get the inactive colours.
                 bool isActive = (chip.Tag?.ToString() == activeTag);
-                chip.Background = isActive ? accentBrush : borderBrush;
-                chip.Foreground = isActive ? whiteBrush : textBrush;
+                chip.Background = isActive ? accentBrush : subtleBrush;
+                chip.Foreground = isActive ? blackBrush : textBrush;
             }
         }
 

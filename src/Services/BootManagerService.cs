@@ -204,8 +204,7 @@ public class BootManagerService
             if (!GuidRegex.IsMatch(s.Identifier)) continue;
             // The Windows menu order decides InMenu. espRoot is null here, so the
             // missing-boot-file check in Classify never applies to these entries.
-            var e = BuildEntry(s, false, result.CurrentId, result.DefaultId, winMenuOrder, null);
-            result.Entries.Add(e);
+            result.Entries.Add(BuildEntry(s, false, result.CurrentId, result.DefaultId, winMenuOrder, null));
         }
 
         // UEFI firmware menu entries
@@ -294,13 +293,13 @@ public class BootManagerService
                 SetStatus(e, "Broken — target disk not found", "#B91C1C");
             else if (drv.Success)
             {
-                string r = drv.Groups[1].Value.ToUpperInvariant() + ":\\";
-                string lo = Path.Combine(r, "Windows", "System32", "winload.efi");
-                string lx = Path.Combine(r, "Windows", "System32", "winload.exe");
+                string root = drv.Groups[1].Value.ToUpperInvariant() + ":\\";
+                string winloadEfi = Path.Combine(root, "Windows", "System32", "winload.efi");
+                string winloadExe = Path.Combine(root, "Windows", "System32", "winload.exe");
                 // The entry is broken only when neither loader exists. For example, with
                 // "partition=D:" it checks D:\Windows\System32\winload.efi and winload.exe.
-                if (!File.Exists(lo) && !File.Exists(lx))
-                    SetStatus(e, $"Broken — no Windows found on {r}", "#B91C1C");
+                if (!File.Exists(winloadEfi) && !File.Exists(winloadExe))
+                    SetStatus(e, $"Broken — no Windows found on {root}", "#B91C1C");
             }
         }
         else if (e.IsFirmware && !string.IsNullOrWhiteSpace(e.Path) && !string.IsNullOrWhiteSpace(espRoot) &&
@@ -557,7 +556,6 @@ public class BootManagerService
         {
             string name = Path.GetFileName(sub);
             var item = new EfiFolderItem { Name = name, SizeBytes = FolderSize(sub) };
-            string lname = name.ToLowerInvariant();
 
             // which UEFI boot entries reference this folder?
             var refs = entries.Where(e => e.IsFirmware && e.Path.Contains(@"\" + name + @"\", StringComparison.OrdinalIgnoreCase)).Select(e => e.DisplayName).ToList();
@@ -572,7 +570,7 @@ public class BootManagerService
                 item.KindColor = "#1D4ED8";
                 item.Note = "🔒 Required to start Windows — locked.";
             }
-            else if (ContainsLinuxKeyword(lname))
+            else if (ContainsLinuxKeyword(name))
             {
                 item.Kind = "Linux / GRUB leftover"; item.KindColor = "#B45309";
                 item.Note = "Leftover from a Linux install. Safe to delete if that Linux is no longer installed on ANY disk.";

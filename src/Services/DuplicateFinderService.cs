@@ -242,14 +242,14 @@ namespace WinFixCleanPortable.Services
                             if (elapsedMs >= 120)
                             {
                                 lastReportAt = DateTime.UtcNow;
-                                double penalty = candidateFilesCount > 0 ? (35.0 + (processedInStageB * 30.0 / candidateFilesCount)) : 65;
+                                double pct = candidateFilesCount > 0 ? (35.0 + (processedInStageB * 30.0 / candidateFilesCount)) : 65;
                                 progress?.Report(new DuplicateScanProgress
                                 {
                                     Stage = $"Stage 2/3: Quick fingerprinting ({processedInStageB:N0}/{candidateFilesCount:N0})...",
                                     FilesScanned = totalFilesScanned,
                                     CandidatesCount = candidateFilesCount,
                                     HashedCount = processedInStageB,
-                                    PercentComplete = penalty
+                                    PercentComplete = pct
                                 });
                             }
                         }
@@ -302,7 +302,7 @@ namespace WinFixCleanPortable.Services
                         if (elapsedMs >= 120)
                         {
                             lastReportAt = DateTime.UtcNow;
-                            double penalty = fullHashTotalToProcess > 0 ? (65.0 + (processedInStageC * 35.0 / fullHashTotalToProcess)) : 99;
+                            double pct = fullHashTotalToProcess > 0 ? (65.0 + (processedInStageC * 35.0 / fullHashTotalToProcess)) : 99;
                             progress?.Report(new DuplicateScanProgress
                             {
                                 Stage = $"Stage 3/3: SHA-256 verifying ({processedInStageC:N0}/{fullHashTotalToProcess:N0})...",
@@ -310,7 +310,7 @@ namespace WinFixCleanPortable.Services
                                 CandidatesCount = fullHashTotalToProcess,
                                 HashedCount = processedInStageC,
                                 DuplicateGroups = finalDuplicateConfirmations.Count,
-                                PercentComplete = penalty
+                                PercentComplete = pct
                             });
                         }
                     }

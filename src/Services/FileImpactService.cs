@@ -237,10 +237,9 @@ namespace WinFixCleanPortable.Services
             {
                 // Only the level, colour and title depend on Downloads; the explanation and
                 // recommendation text is the same either way.
-                bool inDownloads = isInDownloads;
-                analysis.RiskLevel = inDownloads ? "SAFE" : "CAUTION";
-                analysis.RiskBadgeColor = inDownloads ? "#10B981" : "#D97706";
-                analysis.RiskTitle = inDownloads ? "USUALLY SAFE — Downloaded Archive (ZIP/RAR/7Z)" : "CAUTION — Compressed Archive / Backup";
+                analysis.RiskLevel = isInDownloads ? "SAFE" : "CAUTION";
+                analysis.RiskBadgeColor = isInDownloads ? "#10B981" : "#D97706";
+                analysis.RiskTitle = isInDownloads ? "USUALLY SAFE — Downloaded Archive (ZIP/RAR/7Z)" : "CAUTION — Compressed Archive / Backup";
                 analysis.WhatIsThisFile = $"'{fileName}' is a compressed archive ({analysis.Extension}, {analysis.SizeFormatted}) containing bundled files or backups.";
                 analysis.WhatHappensIfDeleted = "Deleting this archive will NOT affect Windows. However, if you haven't extracted important personal files/backups inside it, those archived contents will be removed.";
                 analysis.Recommendation = "Double-check you already extracted what you need (or move to Recycle Bin first so you can restore it if needed).";

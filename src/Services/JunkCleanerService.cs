@@ -25,7 +25,7 @@ public class JunkCleanerService
     public List<JunkCategoryItem> BuildDefaultCategories()
     {
         var userTemp = Path.GetTempPath();
-        var winTemp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+        var winDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
         var localApp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 
         return new List<JunkCategoryItem>
@@ -40,13 +40,13 @@ public class JunkCleanerService
             {
                 Id = "win_temp", Name = "Windows System Temp",
                 Description = "Temporary files created by Windows services and installers.",
-                PathsSummary = Path.Combine(winTemp, "Temp"), RequiresAdmin = true, IsSelected = true
+                PathsSummary = Path.Combine(winDir, "Temp"), RequiresAdmin = true, IsSelected = true
             },
             new()
             {
                 Id = "win_update", Name = "Windows Update Download Cache",
                 Description = "Old downloaded Windows Update packages stored in SoftwareDistribution\\Download.",
-                PathsSummary = Path.Combine(winTemp, "SoftwareDistribution", "Download"),
+                PathsSummary = Path.Combine(winDir, "SoftwareDistribution", "Download"),
                 RequiresAdmin = true, IsSelected = false
             },
             new()
@@ -59,7 +59,7 @@ public class JunkCleanerService
             {
                 Id = "prefetch", Name = "Windows Prefetch Cache",
                 Description = "Old application launch trace files (Windows rebuilds needed ones automatically).",
-                PathsSummary = Path.Combine(winTemp, "Prefetch"), RequiresAdmin = true, IsSelected = false
+                PathsSummary = Path.Combine(winDir, "Prefetch"), RequiresAdmin = true, IsSelected = false
             },
             new()
             {
@@ -78,7 +78,7 @@ public class JunkCleanerService
     {
         await Task.Run(() =>
         {
-            var winTemp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+            var winDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
             var localApp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 
             foreach (var c in categories)
@@ -103,10 +103,10 @@ public class JunkCleanerService
                 var paths = c.Id switch
                 {
                     "user_temp"    => new[] { Path.GetTempPath() },
-                    "win_temp"     => new[] { Path.Combine(winTemp, "Temp") },
-                    "win_update"   => new[] { Path.Combine(winTemp, "SoftwareDistribution", "Download") },
-                    "crash_dumps"  => new[] { Path.Combine(localApp, "CrashDumps"), Path.Combine(winTemp, "Minidump") },
-                    "prefetch"     => new[] { Path.Combine(winTemp, "Prefetch") },
+                    "win_temp"     => new[] { Path.Combine(winDir, "Temp") },
+                    "win_update"   => new[] { Path.Combine(winDir, "SoftwareDistribution", "Download") },
+                    "crash_dumps"  => new[] { Path.Combine(localApp, "CrashDumps"), Path.Combine(winDir, "Minidump") },
+                    "prefetch"     => new[] { Path.Combine(winDir, "Prefetch") },
                     _              => System.Array.Empty<string>()
                 };
                 long total = 0;
@@ -218,8 +218,8 @@ public class JunkCleanerService
                     continue;
                 }
 
-                int dAuto = 0, fAuto = 0;
-                long fAutoBytes = 0;
+                int deleted = 0, failed = 0;
+                long freedBytes = 0;
 
                 foreach (var path in c.FilePaths)
                 {
@@ -233,26 +233,26 @@ public class JunkCleanerService
                         // that moment rather than at analysis time.
                         var len = new System.IO.FileInfo(path).Length;
                         System.IO.File.Delete(path);
-                        dAuto++;
-                        fAutoBytes += len;
+                        deleted++;
+                        freedBytes += len;
                     }
                     catch
                     {
-                        fAuto++; // likely in use
+                        failed++; // likely in use
                     }
                 }
 
-                totalDeleted += dAuto;
-                totalFailed += fAuto;
-                totalFreed += fAutoBytes;
+                totalDeleted += deleted;
+                totalFailed += failed;
+                totalFreed += freedBytes;
 
                 // Subtracting the freed bytes leaves the size of what remains, and clamping at 0
                 // covers files that grew after analysis. For example, 500 bytes analyzed, then one
                 // file grown to 600 and deleted, gives 0 rather than -100.
-                c.SizeBytes = System.Math.Max(0, c.SizeBytes - fAutoBytes);
+                c.SizeBytes = System.Math.Max(0, c.SizeBytes - freedBytes);
                 // From here on, FileCount holds the number of deletions that failed.
-                c.FileCount = fAuto;
-                c.Status = $"Cleaned {dAuto:N0} ({fAuto:N0} in-use skipped)";
+                c.FileCount = failed;
+                c.Status = $"Cleaned {deleted:N0} ({failed:N0} in-use skipped)";
                 // Cleared so that a second clean without re-analysis deletes nothing and reports 0
                 // cleaned.
                 c.FilePaths.Clear();

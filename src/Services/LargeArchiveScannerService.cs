@@ -154,7 +154,7 @@ public class LargeArchiveScannerService
                         // options. For example, a 50 MB .mkv matches when
                         // IncludeInstallersAndMedia is on, even though it is under the 100 MB
                         // large-file default. With that option off they count as plain large files.
-                        bool conditionalMatch = options.IncludeInstallersAndMedia && InstallerMediaExtensions.Contains(ext) && size >= 20 * 1024 * 1024;
+                        bool isInstallerMedia = options.IncludeInstallersAndMedia && InstallerMediaExtensions.Contains(ext) && size >= 20 * 1024 * 1024;
                         bool isLarge = size >= options.MinLargeFileBytes;
 
                         // A file matches if any enabled rule holds. One item is added even when
@@ -164,11 +164,11 @@ public class LargeArchiveScannerService
                             (options.IncludeDiskImages && isDiskImg && size >= options.MinArchiveSizeBytes) ||
                             (options.IncludeArchives && isArchive && size >= options.MinArchiveSizeBytes) ||
                             (options.IncludeLargeFiles && isLarge) ||
-                            (options.IncludeInstallersAndMedia && conditionalMatch);
+                            (options.IncludeInstallersAndMedia && isInstallerMedia);
 
                         if (matched)
                         {
-                            var (categoryName, categoryColor) = Classify(ext, isDiskImg, isArchive, conditionalMatch);
+                            var (categoryName, categoryColor) = Classify(ext, isDiskImg, isArchive, isInstallerMedia);
                             var item = new ScannedFileItem
                             {
                                 FileName = fi.Name,
@@ -182,7 +182,7 @@ public class LargeArchiveScannerService
                                 IsArchive = isArchive,
                                 IsDiskImage = isDiskImg,
                                 IsLarge = isLarge,
-                                IsInstallerOrMedia = conditionalMatch
+                                IsInstallerOrMedia = isInstallerMedia
                             };
 
                             results.Add(item);

@@ -113,16 +113,16 @@ namespace WinFixCleanPortable.Services
                 var hashToDestPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                 int totalItems = sourceFiles.Count;
-                DateTime lastAuditReport = DateTime.UtcNow;
+                DateTime lastProgressReport = DateTime.UtcNow;
 
                 for (int i = 0; i < totalItems; i++)
                 {
                     ct.ThrowIfCancellationRequested();
                     var (srcPath, relPath) = sourceFiles[i];
 
-                    if ((DateTime.UtcNow - lastAuditReport).TotalMilliseconds >= 120)
+                    if ((DateTime.UtcNow - lastProgressReport).TotalMilliseconds >= 120)
                     {
-                        lastAuditReport = DateTime.UtcNow;
+                        lastProgressReport = DateTime.UtcNow;
                         double pct = 30 + (totalItems > 0 ? i * 68.0 / totalItems : 68);
                         progress?.Report(new FastCopyProgress
                         {
@@ -347,7 +347,7 @@ namespace WinFixCleanPortable.Services
             long destSize = item.DestSize;
             DateTime destDate = item.DestModified ?? DateTime.MinValue;
 
-            var (srcWins, qualityColor) = CompareQuality(srcPixels, srcSize, srcDate, destPixels, destSize, destDate);
+            var (srcWins, qualityReason) = CompareQuality(srcPixels, srcSize, srcDate, destPixels, destSize, destDate);
 
             item.RecommendedWinner = srcWins ? "Source (Better Quality)" : "Destination (Better Quality)";
 
@@ -358,14 +358,14 @@ namespace WinFixCleanPortable.Services
                     if (srcWins)
                     {
                         item.Decision = CopyDecision.UseSourceReplaceDest;
-                        item.Reason = "Better quality in Source: " + qualityColor;
+                        item.Reason = "Better quality in Source: " + qualityReason;
                         item.Status = "Replace (Better Quality)";
                         item.StatusColor = "#10B981";
                     }
                     else
                     {
                         item.Decision = CopyDecision.KeepDestinationSkip;
-                        item.Reason = "Better/equal quality in Destination: " + qualityColor;
+                        item.Reason = "Better/equal quality in Destination: " + qualityReason;
                         item.Status = "Keep Dest (Better)";
                         item.StatusColor = "#F59E0B";
                     }
@@ -389,9 +389,7 @@ namespace WinFixCleanPortable.Services
                     break;
 
                 case ConflictPolicy.KeepNewerDate:
-                    DateTime srcMod = item.SourceModified;
-                    DateTime destMod = item.DestModified ?? DateTime.MinValue;
-                    if (srcMod > destMod)
+                    if (srcDate > destDate)
                     {
                         item.Decision = CopyDecision.UseSourceReplaceDest;
                         item.Reason = $"Source is newer ({item.SourceModified:yyyy-MM-dd HH:mm})";
@@ -669,10 +667,10 @@ namespace WinFixCleanPortable.Services
         {
             if (srcPixels > 0 && destPixels > 0 && srcPixels != destPixels)
             {
-                bool w = srcPixels > destPixels;
+                bool srcWins = srcPixels > destPixels;
                 double srcMp = srcPixels / 1e6;
                 double destMp = destPixels / 1e6;
-                return (w, w ? $"Higher resolution ({srcMp:0.##} MP vs {destMp:0.##} MP)" : $"Destination has higher resolution ({destMp:0.##} MP vs {srcMp:0.##} MP)");
+                return (srcWins, srcWins ? $"Higher resolution ({srcMp:0.##} MP vs {destMp:0.##} MP)" : $"Destination has higher resolution ({destMp:0.##} MP vs {srcMp:0.##} MP)");
             }
             if (srcSize != destSize)
             {
