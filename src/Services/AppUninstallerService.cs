@@ -309,7 +309,7 @@ public class AppUninstallerService
                     // Precedence is web app, then browser core, then installer package, then the
                     // hive's own label, for both the scope text and its badge color. A core
                     // registered through msiexec is therefore still labeled Browser.
-                    var scopeColor2 = isWebApp ? "#0E7490" : isBrowserCore ? "#B91C1C" : isMsi ? "#7C3AED" : scopeColor;
+                    var scopeBadgeColor = isWebApp ? "#0E7490" : isBrowserCore ? "#B91C1C" : isMsi ? "#7C3AED" : scopeColor;
 
                     // RegistryHive and RegistryKeyPath together let
                     // AddOrphanUninstallEntryIfPresent find this exact key again through
@@ -327,7 +327,7 @@ public class AppUninstallerService
                         RegistryHive = hiveTag,
                         RegistryKeyPath = $"{UninstallSubKey}\\{subKeyName}",
                         ScopeLabel = scope,
-                        ScopeColor = scopeColor2,
+                        ScopeColor = scopeBadgeColor,
                         EstimatedSizeBytes = sizeBytes,
                         IsWindowsInstaller = isMsi,
                         IsWebApp = isWebApp,
@@ -886,8 +886,7 @@ public class AppUninstallerService
         {
             try
             {
-                var (deleteSuccess, deleteError) = ShellFileHelper.DeleteDirectoryOrFile(folderPath, sendToRecycleBin: true);
-                return (deleteSuccess, deleteError);
+                return ShellFileHelper.DeleteDirectoryOrFile(folderPath, sendToRecycleBin: true);
             }
             catch (Exception ex) { return (false, ex.Message); }
         }
@@ -1155,8 +1154,7 @@ public class AppUninstallerService
         {
             try
             {
-                var dt = new DateTime(y, m, d);
-                return dt.ToString("yyyy-MM-dd");
+                return new DateTime(y, m, d).ToString("yyyy-MM-dd");
             }
             catch { }
         }
@@ -1226,8 +1224,8 @@ public class AppUninstallerService
         long size = 0;
         var stack = new Stack<string>();
         stack.Push(path);
-        int depthLimit = 0;
-        while (stack.Count > 0 && depthLimit < 20000)
+        int fileCount = 0;
+        while (stack.Count > 0 && fileCount < 20000)
         {
             ct.ThrowIfCancellationRequested();
             var current = stack.Pop();
@@ -1236,7 +1234,7 @@ public class AppUninstallerService
                 var files = Directory.EnumerateFiles(current);
                 foreach (var file in files)
                 {
-                    depthLimit++;
+                    fileCount++;
                     try { size += new FileInfo(file).Length; } catch { }
                 }
                 var dirs = Directory.EnumerateDirectories(current);
